@@ -142,8 +142,7 @@ namespace Common.EventStore
 
             await Connect();
 
-            // The expectedVersion argument is not passed on; the delete uses ExpectedVersion.Any.
-            await _conn.DeleteStreamAsync(streamID, ExpectedVersion.Any, false);
+            await _conn.DeleteStreamAsync(streamID, expectedVersion, false);
         }
 
         private byte[] Serialize(object obj)
