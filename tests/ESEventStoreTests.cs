@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -81,6 +82,16 @@ namespace Common.Tests
             await store.SaveEventsFor<Loan>(second, 0, Repaid(second, 1));
 
             Assert.Equal(new[] { first.ToString(), second.ToString() }, await store.GetIDListOf<Loan>());
+
+            // Past the first page of 4000 IDs, and in a culture other than English.
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            var many = NewStore();
+            var ids = Enumerable.Range(0, 4001).Select(_ => Guid.NewGuid()).ToArray();
+            foreach (var id in ids)
+            {
+                await many.SaveEventsFor<Loan>(id, 0, Repaid(id, 1));
+            }
+            Assert.Equal(ids.Select(id => id.ToString()), await many.GetIDListOf<Loan>());
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace Common.EventStore
                 .KeepReconnecting()
                 .EnableVerboseLogging()
                 .Build();
-            _pluralizationService = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+            _pluralizationService = PluralizationService.CreateService(CultureInfo.GetCultureInfo("en-US"));
             _typeLookupAssemblies = typeLookupAssemblies;
         }
 
@@ -57,11 +57,18 @@ namespace Common.EventStore
         {
             var aggregateTypeName = typeof(TAggregate).Name;
             var streamID = _pluralizationService.Pluralize(aggregateTypeName);
+            var ids = new List<string>();
+            long nextSliceStart = 0L;
             await Connect();
-            // Only the first 4000 entries of the ID list stream are read, so IDs past that count
-            // are not returned.
-            var eventsSlice = await _conn.ReadStreamEventsForwardAsync(streamID, 0, 4000, false);
-            return eventsSlice.Events.Select(e => GetAggregateIDFromEventName(Encoding.UTF8.GetString(e.Event.Data), aggregateTypeName));
+            StreamEventsSlice eventsSlice;
+            // Reads the ID list stream in pages of 4000 until its end.
+            do
+            {
+                eventsSlice = await _conn.ReadStreamEventsForwardAsync(streamID, nextSliceStart, 4000, false);
+                ids.AddRange(eventsSlice.Events.Select(e => GetAggregateIDFromEventName(Encoding.UTF8.GetString(e.Event.Data), aggregateTypeName)));
+                nextSliceStart = eventsSlice.NextEventNumber;
+            } while (!eventsSlice.IsEndOfStream);
+            return ids;
         }
 
         public async Task<IEnumerable<DomainEvent>> LoadEventsFor<TAggregate>(Guid id)
@@ -128,7 +135,7 @@ namespace Common.EventStore
             // The event type is stored as its full class name so that Deserialize can find it in
             // the lookup assemblies. Renaming or moving an event class makes its stored events
             // unreadable.
-            var eventData = newEvents.Cast<dynamic>().Select(t => new EventData(t.ID, t.GetType().FullName, false, Serialize(t), null));
+            var eventData = newEvents.Cast<dynamic>().Select(t => new EventData(Guid.NewGuid(), t.GetType().FullName, false, Serialize(t), null));
             await _conn.AppendToStreamAsync(streamID, expectedVersion, eventData);
         }
 
