@@ -135,7 +135,7 @@ namespace Common.EventStore
             // The event type is stored as its full class name so that Deserialize can find it in
             // the lookup assemblies. Renaming or moving an event class makes its stored events
             // unreadable.
-            var eventData = newEvents.Cast<dynamic>().Select(t => new EventData(Guid.NewGuid(), t.GetType().FullName, false, Serialize(t), null));
+            var eventData = newEvents.Select(e => new EventData(Guid.NewGuid(), e.GetType().FullName, false, Serialize(e), null));
             await _conn.AppendToStreamAsync(streamID, expectedVersion, eventData);
         }
 
